@@ -635,7 +635,7 @@ public class MainViewModel : ViewModelBase
         StatusText = NetworkState switch
         {
             NetworkState.Online => "Online",
-            NetworkState.Lan => "No Internet (Local Only)",
+            NetworkState.NoInternet => "No Internet (Local Only)",
             NetworkState.Offline => "Offline",
             _ => "Unknown"
         };
