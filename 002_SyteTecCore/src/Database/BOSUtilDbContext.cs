@@ -37,7 +37,7 @@ namespace SyteTec.Core.Database
         }
 
         /// <summary>
-        /// Legt die Datenbank und fehlende Tabellen an.
+        /// Legt die Datenbank mit allen Tabellen an, solange sie noch keine Tabellen hat.
         /// </summary>
         public void MigrateSchema()
         {
