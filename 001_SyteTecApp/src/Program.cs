@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using System.Runtime.Versioning;
@@ -94,8 +95,53 @@ namespace SyteTec.App
         private static void InstallWindowsService()
         {
             Console.WriteLine("Registering BOS.Util background service (SC.EXE)...");
-            System.Windows.MessageBox.Show("Der BOS.Util Hintergrunddienst wurde erfolgreich registriert.", 
-                "Enterprise Deployment", MessageBoxButton.OK, MessageBoxImage.Information);
+            string? failure = null;
+            try
+            {
+                var binPath = Path.Combine(AppContext.BaseDirectory, "SyteTec.Service.exe");
+                int createCode = RunServiceControl($"create SyteTec.Service binPath= \"{binPath}\" start= auto");
+                if (createCode != 0 && createCode != 1073)
+                {
+                    failure = $"sc.exe create endete mit Exit-Code {createCode}.";
+                }
+                else
+                {
+                    int startCode = RunServiceControl("start SyteTec.Service");
+                    if (startCode != 0 && startCode != 1056)
+                    {
+                        failure = $"sc.exe start endete mit Exit-Code {startCode}.";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                failure = ex.Message;
+            }
+
+            if (failure == null)
+            {
+                System.Windows.MessageBox.Show("Der BOS.Util Hintergrunddienst wurde erfolgreich registriert.", 
+                    "Enterprise Deployment", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                System.Windows.MessageBox.Show("Fehler beim Registrieren des Hintergrunddienstes: " + failure + 
+                    "\nStellen Sie sicher, dass Sie als Administrator ausgeführt werden.", 
+                    "Berechtigungsfehler", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
+        private static int RunServiceControl(string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo
+            {
+                FileName = "sc.exe",
+                Arguments = arguments,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            })!;
+            process.WaitForExit();
+            return process.ExitCode;
         }
 
         private static void SetAdminPassword(string password)
