@@ -45,8 +45,11 @@ namespace SyteTec.Core.Tests
             try
             {
                 int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                var profile = new Profile { Name = "Sftp", Url = $"sftp://127.0.0.1:{port}", Protocol = "SFTP" };
-                Assert.True(await ConnectionEstablisher.EstablishConnectionAsync(profile, _logger));
+                foreach (var url in new[] { $"sftp://127.0.0.1:{port}", $"127.0.0.1:{port}", $"localhost:{port}" })
+                {
+                    var profile = new Profile { Name = "Sftp", Url = url, Protocol = "SFTP" };
+                    Assert.True(await ConnectionEstablisher.EstablishConnectionAsync(profile, _logger), url);
+                }
             }
             finally
             {

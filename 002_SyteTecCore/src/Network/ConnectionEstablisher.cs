@@ -41,7 +41,9 @@ namespace SyteTec.Core.Network
 
             try
             {
-                if (Uri.TryCreate(profile.Url, UriKind.Absolute, out Uri? uri))
+                // "host:22" parses as an absolute URI with the scheme "host" and no host, so it
+                // goes to the fallback parser too.
+                if (Uri.TryCreate(profile.Url, UriKind.Absolute, out Uri? uri) && uri.Host.Length > 0)
                 {
                     host = uri.Host;
                     // An absolute http or https URL without a port gets the scheme default here
@@ -55,26 +57,23 @@ namespace SyteTec.Core.Network
                 {
                     // Fallback parser für einfache Pfade ohne Protokoll
                     host = profile.Url;
-                    // Without "://" the whole string is used as the host, port included, as in
-                    // "host:22".
-                    if (host.Contains("://"))
+                    // A leading "scheme://" is dropped; the rest up to the first '/' is split into
+                    // host and port, as in "host:22".
+                    var temp = host.Contains("://") ? host.Substring(host.IndexOf("://") + 3) : host;
+                    int slashIdx = temp.IndexOf('/');
+                    if (slashIdx >= 0) temp = temp.Substring(0, slashIdx);
+                    
+                    int colonIdx = temp.IndexOf(':');
+                    if (colonIdx >= 0)
                     {
-                        var temp = host.Substring(host.IndexOf("://") + 3);
-                        int slashIdx = temp.IndexOf('/');
-                        if (slashIdx >= 0) temp = temp.Substring(0, slashIdx);
-                        
-                        int colonIdx = temp.IndexOf(':');
-                        if (colonIdx >= 0)
-                        {
-                            host = temp.Substring(0, colonIdx);
-                            // A port that does not parse leaves port at 0, and the TCP step then
-                            // fails.
-                            int.TryParse(temp.Substring(colonIdx + 1), out port);
-                        }
-                        else
-                        {
-                            host = temp;
-                        }
+                        host = temp.Substring(0, colonIdx);
+                        // A port that does not parse leaves port at 0, and the TCP step then
+                        // fails.
+                        int.TryParse(temp.Substring(colonIdx + 1), out port);
+                    }
+                    else
+                    {
+                        host = temp;
                     }
                 }
             }
@@ -238,9 +237,9 @@ namespace SyteTec.Core.Network
                         }
                     }
 
-                    // Basic Auth is sent before any challenge and only when both a user and a
-                    // password exist; the user "anonymous" never gets a header.
-                    if (!string.IsNullOrEmpty(profile.Username) && !string.IsNullOrEmpty(password) && profile.Username != "anonymous")
+                    // Basic Auth is sent before any challenge and only over HTTPS when both a user
+                    // and a password exist; the user "anonymous" never gets a header.
+                    if (isSsl && !string.IsNullOrEmpty(profile.Username) && !string.IsNullOrEmpty(password) && profile.Username != "anonymous")
                     {
                         logger.LogInformation("[{Module}] Konfiguriere präventive Standard-Authentifizierung (Basic Auth) für Benutzer '{Username}'...", module, profile.Username);
                         byte[] authBytes = System.Text.Encoding.UTF8.GetBytes($"{profile.Username}:{password}");
@@ -267,6 +266,7 @@ namespace SyteTec.Core.Network
                         using var request = new HttpRequestMessage(HttpMethod.Get, profile.Url);
                         response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                     }
+                    using var responseScope = response;
 
                     logger.LogInformation("[{Module}] {Scheme}-Antwort empfangen. Status: {StatusCode} ({Code})", 
                         module, schemeName, response.StatusCode, (int)response.StatusCode);

@@ -112,8 +112,8 @@ namespace SyteTec.Core.Storage
             }
 
             // Matching on path + "/" removes "/a/x" below "/a" but leaves the sibling "/ab" in
-            // place.
-            string prefix = normalizedPath + "/";
+            // place; root "/" already ends in the slash.
+            string prefix = normalizedPath.EndsWith("/") ? normalizedPath : normalizedPath + "/";
             var children = await db.CacheEntries.Where(e => e.ProfileId == profileId && e.Path.StartsWith(prefix)).ToListAsync();
             if (children.Any())
             {
