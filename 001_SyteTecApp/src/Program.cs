@@ -6,6 +6,7 @@ using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Threading;
 using SyteTec.Core.Database;
+using SyteTec.Core.Encryption;
 using SyteTec.Core.Models;
 using SyteTec.Core.Network;
 using SyteTec.App.Services;
@@ -151,7 +152,7 @@ namespace SyteTec.App
                 using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\briteBex\BOSUtil");
                 if (key != null)
                 {
-                    key.SetValue("AdminPassword", password);
+                    key.SetValue("AdminPassword", EncryptionProvider.HashPassword(password));
                     System.Windows.MessageBox.Show("Das Admin-Passwort wurde erfolgreich in den GPO-Richtlinien registriert.", 
                         "Enterprise GPO", MessageBoxButton.OK, MessageBoxImage.Information);
                 }

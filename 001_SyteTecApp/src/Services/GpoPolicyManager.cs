@@ -37,7 +37,7 @@ public class GpoPolicyManager : IGpoPolicyManager
     public int? BandwidthLimitKbps { get; private set; }
 
     /// <summary>
-    /// Gets the securely stored administrator password hash or password string.
+    /// Gets the stored administrator password hash, as written by /set-admin-password.
     /// </summary>
     public string? AdminPasswordHash { get; private set; }
 
@@ -56,6 +56,10 @@ public class GpoPolicyManager : IGpoPolicyManager
     /// </summary>
     public void RefreshPolicies()
     {
+        // Values from an earlier read are dropped, so removed policies stop applying
+        GatewayAddress = VerificationUrl = AdminPasswordHash = null;
+        TrustSelfSignedCert = null;
+        BandwidthLimitKbps = null;
         try
         {
             using var key = _baseKey.OpenSubKey(PolicyRegistryPath);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using SyteTec.App.Services;
 using SyteTec.Core.Database;
+using SyteTec.Core.Encryption;
 using SyteTec.Core.Logging;
 using SyteTec.Core.Models;
 using SyteTec.Core.Network;
@@ -370,16 +371,7 @@ public class MainViewModel : ViewModelBase
     {
         try
         {
-            using var db = CreateContext();
-
-            Profiles.Clear();
-            var profiles = db.Profiles.ToList();
-            foreach (var p in profiles)
-            {
-                Profiles.Add(new ProfileViewModel(p));
-            }
-
-            // Fetch security settings
+            // Fetch security settings first, so a database error cannot leave the GUI unlocked
             var storedHash = _gpoManager.AdminPasswordHash;
             if (!string.IsNullOrEmpty(storedHash))
             {
@@ -390,6 +382,15 @@ public class MainViewModel : ViewModelBase
             {
                 HasAdminPasswordSet = false;
                 IsAdminMode = true; // No password configured, unlocked by default
+            }
+
+            using var db = CreateContext();
+
+            Profiles.Clear();
+            var profiles = db.Profiles.ToList();
+            foreach (var p in profiles)
+            {
+                Profiles.Add(new ProfileViewModel(p));
             }
 
             RefreshLogs();
@@ -456,7 +457,7 @@ public class MainViewModel : ViewModelBase
         if (string.IsNullOrEmpty(password)) return false;
 
         var storedHash = _gpoManager.AdminPasswordHash;
-        bool isValid = !string.IsNullOrEmpty(storedHash) && password == storedHash;
+        bool isValid = !string.IsNullOrEmpty(storedHash) && EncryptionProvider.VerifyPassword(password, storedHash);
 
         if (isValid)
         {
@@ -542,7 +543,12 @@ public class MainViewModel : ViewModelBase
             RefreshStatus();
 
         }
-        catch (Exception) { /* ignore */ }
+        catch (Exception ex)
+        {
+            pvm.IsActive = !newActiveState;
+            pvm.RefreshConnectionStatus();
+            MessageBox.Show("Fehler beim Speichern der Verbindung: " + ex.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
@@ -582,7 +588,10 @@ public class MainViewModel : ViewModelBase
             db.SaveChanges();
             LoadData();
         }
-        catch (Exception) { /* ignore */ }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Fehler beim Anlegen des Laufwerks: " + ex.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
@@ -627,7 +636,10 @@ public class MainViewModel : ViewModelBase
                 LoadData();
             }
         }
-        catch (Exception) { /* ignore */ }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Fehler beim Speichern des Laufwerks: " + ex.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void UpdateStatusText()
