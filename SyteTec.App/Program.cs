@@ -149,7 +149,7 @@ namespace SyteTec.App
         {
             try
             {
-                using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\briteBex\BOSUtil");
+                using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\briteBex\BOSUtil");
                 if (key != null)
                 {
                     key.SetValue("AdminPassword", EncryptionProvider.HashPassword(password));

@@ -77,10 +77,10 @@ public class MainViewModel : ViewModelBase
         try
         {
             using var hklm64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var keyV2 = hklm64.OpenSubKey(@"SOFTWARE\WinFsp");
-            if (keyV2 != null)
+            using var winFspKey64 = hklm64.OpenSubKey(@"SOFTWARE\WinFsp");
+            if (winFspKey64 != null)
             {
-                var installDir = keyV2.GetValue("InstallDir") as string;
+                var installDir = winFspKey64.GetValue("InstallDir") as string;
                 if (!string.IsNullOrEmpty(installDir) && Directory.Exists(installDir))
                 {
                     return true;
@@ -88,10 +88,10 @@ public class MainViewModel : ViewModelBase
             }
 
             using var hklm32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            using var keyV2_32 = hklm32.OpenSubKey(@"SOFTWARE\WinFsp");
-            if (keyV2_32 != null)
+            using var winFspKey32 = hklm32.OpenSubKey(@"SOFTWARE\WinFsp");
+            if (winFspKey32 != null)
             {
-                var installDir = keyV2_32.GetValue("InstallDir") as string;
+                var installDir = winFspKey32.GetValue("InstallDir") as string;
                 if (!string.IsNullOrEmpty(installDir) && Directory.Exists(installDir))
                 {
                     return true;
@@ -732,12 +732,12 @@ public class ProfileViewModel : ViewModelBase
                 bool driveExists = false;
                 try
                 {
-                    driveExists = System.IO.DriveInfo.GetDrives()
+                    driveExists = DriveInfo.GetDrives()
                         .Any(d => d.Name.StartsWith($"{_profile.DriveLetter}:", StringComparison.OrdinalIgnoreCase));
                 }
                 catch (Exception)
                 {
-                    try { driveExists = System.IO.Directory.Exists($"{_profile.DriveLetter}:\\"); }
+                    try { driveExists = Directory.Exists($"{_profile.DriveLetter}:\\"); }
                     catch { driveExists = true; }
                 }
                 
@@ -754,12 +754,12 @@ public class ProfileViewModel : ViewModelBase
             bool driveExists = false;
             try
             {
-                driveExists = System.IO.DriveInfo.GetDrives()
+                driveExists = DriveInfo.GetDrives()
                     .Any(d => d.Name.StartsWith($"{_profile.DriveLetter}:", StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception)
             {
-                try { driveExists = System.IO.Directory.Exists($"{_profile.DriveLetter}:\\"); }
+                try { driveExists = Directory.Exists($"{_profile.DriveLetter}:\\"); }
                 catch { driveExists = true; }
             }
             IsConnected = driveExists;
@@ -780,7 +780,7 @@ public class ProfileViewModel : ViewModelBase
         {
             try
             {
-                _isConnected = System.IO.DriveInfo.GetDrives()
+                _isConnected = DriveInfo.GetDrives()
                     .Any(d => d.Name.StartsWith($"{profile.DriveLetter}:", StringComparison.OrdinalIgnoreCase));
             }
             catch { _isConnected = true; }

@@ -20,11 +20,11 @@ namespace SyteTec.Core.Storage
         /// Null when the parameterless constructor is used; CreateContext then builds the context
         /// with its default configuration.
         /// </summary>
-        private readonly Microsoft.EntityFrameworkCore.DbContextOptions<BOSUtilDbContext>? _dbOptions;
+        private readonly DbContextOptions<BOSUtilDbContext>? _dbOptions;
 
         public UploadQueueManager() { }
 
-        public UploadQueueManager(Microsoft.EntityFrameworkCore.DbContextOptions<BOSUtilDbContext> dbOptions)
+        public UploadQueueManager(DbContextOptions<BOSUtilDbContext> dbOptions)
         {
             _dbOptions = dbOptions;
         }
@@ -170,11 +170,9 @@ namespace SyteTec.Core.Storage
                 string conflictFilename = $"{filename} (Konflikt von {pcName}){extension}";
                 // Path.Combine inserts backslashes on Windows, so they are turned back into
                 // forward slashes for the remote path.
-                string conflictPath = string.IsNullOrEmpty(directory)
+                return string.IsNullOrEmpty(directory)
                     ? conflictFilename
                     : Path.Combine(directory, conflictFilename).Replace("\\", "/");
-
-                return conflictPath;
             }
 
             return remotePath;
